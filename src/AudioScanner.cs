@@ -88,9 +88,9 @@ namespace DLCCompilerCLI
 
             Changelist changelist = GetChangelist(p4);
 
-            string mpPacksPath = @"X:\gta5_dlc\mpPacks\";
-            string spPacksPath = @"X:\gta5_dlc\spPacks\";
-            string dlcPatchPacksPath = @"X:\gta5_dlc\patchPacks\";
+            string mpPacksPath = @"X:/gta5_dlc/mpPacks/";
+            string spPacksPath = @"X:/gta5_dlc/spPacks/";
+            string dlcPatchPacksPath = @"X:/gta5_dlc/patchPacks/";
             // Each gen9 platform is checked against an older output folder name given by
             // outputDirs, so every platform here needs an entry in that dictionary.
             string[] platforms = new[] { "xbsx", "ps5", "x64" };
@@ -109,8 +109,8 @@ namespace DLCCompilerCLI
 
                 foreach (string platform in platforms)
                 {
-                    string audioPack = Path.Combine(prefix, pack, $@"build\dev_gen9_sga\{platform}\audio");
-                    string audioDir = Path.Combine(prefix, pack, $@"build\dev_ng\{outputDirs[platform]}\audio");
+                    string audioPack = Path.Combine(prefix, pack, $@"build/dev_gen9_sga/{platform}/audio");
+                    string audioDir = Path.Combine(prefix, pack, $@"build/dev_ng/{outputDirs[platform]}/audio");
 
                     // The local side is the gen9 build and the depot side is the dev_ng build, so
                     // -1 means the gen9 output is missing audio that dev_ng has.

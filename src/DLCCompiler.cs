@@ -248,10 +248,10 @@ namespace DLCCompilerCLI
                 }
             }
 
-            // With no explicit platforms, the platform list comes from all output-branch strings.
-            // IsConfigValid has already confirmed that each side of those strings names a known
-            // branch.
-            IReadOnlyCollection<Platform> platforms = config.TargetAllPlatforms ? CollectLocalPlatforms(config.OutputBranches) : config.Platforms;
+            // With no explicit platforms, the platform list comes from the branch names on each
+            // side of the output-branch strings, which IsConfigValid has already confirmed are
+            // known branches.
+            IReadOnlyCollection<Platform> platforms = config.TargetAllPlatforms ? CollectLocalPlatforms(config.OutputBranches.SelectMany((b) => b.Split('='))) : config.Platforms;
             IReadOnlyCollection<string> branches = config.OutputBranches;
 
             foreach (LocalPackDefinition pack in packs)
@@ -266,7 +266,7 @@ namespace DLCCompilerCLI
                         // Expected layout: <pack>\build\<input branch>\<platform output dir>.
                         // Combinations missing on disk are skipped with a warning, not treated as
                         // errors.
-                        string diskLocation = Path.Combine(pack.PackFilePath, @"build\" + inputBranch + "\\" + PlatformUtils.PlatformToOutputDirectory(platform));
+                        string diskLocation = Path.Combine(pack.PackFilePath, @"build/" + inputBranch + "/" + PlatformUtils.PlatformToOutputDirectory(platform));
                         if (!Directory.Exists(diskLocation))
                         {
                             Log.Warning("For " + pack.PackName + ", branch " + branch + " does not have data for platform " + PlatformUtils.PlatformToFriendlyName(platform) + ", skipping.");
@@ -303,9 +303,9 @@ namespace DLCCompilerCLI
             }
             Task<bool[]> allAwaiter = Task.WhenAll(BuildTasks);
 
-            // For example, 16 logical processors allow 14 concurrent builds. With 1 processor this
-            // truncates to 0 and no task is ever started.
-            int processCount = (int)(Environment.ProcessorCount * 0.9f);
+            // For example, 16 logical processors allow 14 concurrent builds. At least one build
+            // runs, even with 1 processor.
+            int processCount = Math.Max(1, (int)(Environment.ProcessorCount * 0.9f));
             Stopwatch timer = new Stopwatch();
             timer.Start();
             long updates = 0;

@@ -35,7 +35,11 @@ namespace DLCCompilerCLI
             new LongOption(OPT_VERBOSE, LongOption.ArgType.None,
                 "Print all logs from ragebuilder, not just identified errors."),
             new LongOption(OPT_SUPPRESSITYP, LongOption.ArgType.None,
-                "Suppresses the relatively common missing .ityp warning so errors can be more easily seen.")
+                "Suppresses the relatively common missing .ityp warning so errors can be more easily seen."),
+            new LongOption(OPT_NOPAUSE, LongOption.ArgType.None,
+                "Exits once done instead of waiting for a key press."),
+            new LongOption(OPT_SCANAUDIO, LongOption.ArgType.Required,
+                "Comma separated list of packs whose dev_gen9_sga audio folders are checked against dev_ng, i.e. mpBeach,spAssault. Overrides other options.")
         };
 
         private const string OPT_TUPACKS = "tupacks";
@@ -43,6 +47,7 @@ namespace DLCCompilerCLI
         private const string OPT_BRANCHES = "branches";
         private const string OPT_PLATFORMS = "platforms";
         private const string OPT_DLCPATCH = "dlcpatch";
+        private const string OPT_SCANAUDIO = "scanaudio";
         private const string OPT_SUBMIT = "submit";
         private const string OPT_NOPAUSE = "nopause";
         private const string OPT_VERBOSE = "verbose";
@@ -104,6 +109,10 @@ namespace DLCCompilerCLI
                 DLCPatchBuilder.CreateDLCPatch();
                 Log.Message("DLC Patch Completed");
             }
+            else if (CommandOptions.ContainsOption(OPT_SCANAUDIO))
+            {
+                AudioScanner.ScanAudio(((string)CommandOptions[OPT_SCANAUDIO]).Split(','));
+            }
             else if (!CreateConfig(CommandOptions, out DLCCompilationConfig config))
             {
                 Log.Error("Build failed due to errors parsing config.");
@@ -111,10 +120,9 @@ namespace DLCCompilerCLI
             }
             else
             {
-                // Compile is called without arguments, so its own autosubmit parameter keeps its
-                // default value.
+                // AutoSubmit is true only when -submit was given with explicit packs and platforms.
                 DLCCompiler compiler = new DLCCompiler(config, CommandOptions.Config.Project);
-                Task<bool> compilerAwaiter = compiler.Compile();
+                Task<bool> compilerAwaiter = compiler.Compile(config.AutoSubmit);
                 while (!compilerAwaiter.IsCompleted)
                 {
                     Task.Yield();

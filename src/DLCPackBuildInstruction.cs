@@ -244,7 +244,7 @@ namespace DLCCompilerCLI
                 return false;
             }
 
-            var outputPath = Path.Combine("x:\\cStarTemp\\", branch.Name, pack.PackName, outputDirectory);
+            var outputPath = Path.Combine("x:/cStarTemp/", branch.Name, pack.PackName, outputDirectory);
 
             string rbsPath = Path.Combine(outputPath, "script.rbs");
             string rpfPath = Path.Combine(outputPath, "output");
@@ -369,7 +369,7 @@ namespace DLCCompilerCLI
                     this.processOutputReceived(line, true);
                 }
                 // minimise ragebuilder window
-                if (!isMinimised && p.MainWindowHandle != null)
+                if (!isMinimised && p.MainWindowHandle != IntPtr.Zero)
                 {
                     ShowWindow(p.MainWindowHandle, SW_MINIMIZE);
                     isMinimised = true;

@@ -81,8 +81,8 @@ namespace DLCCompilerCLI
 
             Changelist changelist = GetChangelist(p4);
 
-            string dlcPackPath = @"X:\gta5\titleupdate\dev_ng\dlc_patch";
-            string shadersPath = @"X:\gta5\titleupdate\dev_gen9_sga\dlc_patch";
+            string dlcPackPath = @"X:/gta5/titleupdate/dev_ng/dlc_patch";
+            string shadersPath = @"X:/gta5/titleupdate/dev_gen9_sga/dlc_patch";
 
             foreach (string pack in Directory.GetDirectories(dlcPackPath))
             {
@@ -95,7 +95,7 @@ namespace DLCCompilerCLI
                 if (Directory.Exists(Path.Combine(pack, "common")))
                 {
                     Log.Message($"Populating {packName}");
-                    Integrate(p4, changelist, Path.Combine(pack, @"common\..."), Path.Combine(shaderPack, @"common\..."));
+                    Integrate(p4, changelist, Path.Combine(pack, @"common/..."), Path.Combine(shaderPack, @"common/..."));
                 }
                 IntegrateIfExists(p4, changelist, Path.Combine(pack, "content.xml"), Path.Combine(shaderPack, "content.xml"));
                 IntegrateIfExists(p4, changelist, Path.Combine(pack, "setup2.xml"), Path.Combine(shaderPack, "setup2.xml"));
@@ -113,7 +113,7 @@ namespace DLCCompilerCLI
             };
             foreach(string pack in dlcPacks)
             {
-                string dlcPackOutput = @"X:\gta5_dlc\mpPacks\" + pack + @"\build\dev_gen9_sga";
+                string dlcPackOutput = @"X:/gta5_dlc/mpPacks/" + pack + @"/build/dev_gen9_sga";
                 // The part after "_base_" names the target shader pack. A name without "_base_"
                 // throws on [1], and a name with it twice keeps only the middle part.
                 string shaderPackName = pack.Split(new[] { "_base_" }, StringSplitOptions.RemoveEmptyEntries)[1];
@@ -121,9 +121,9 @@ namespace DLCCompilerCLI
                 Log.Message($"Applying patch {pack} to {shaderPackName}");
 
                 string shaderPack = Path.Combine(shadersPath, shaderPackName);
-                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"ps5\..."), Path.Combine(shaderPack, @"ps5\..."));
-                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"x64\..."), Path.Combine(shaderPack, @"x64\..."));
-                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"xbsx\..."), Path.Combine(shaderPack, @"xbsx\..."));
+                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"ps5/..."), Path.Combine(shaderPack, @"ps5/..."));
+                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"x64/..."), Path.Combine(shaderPack, @"x64/..."));
+                Integrate(p4, changelist, Path.Combine(dlcPackOutput, @"xbsx/..."), Path.Combine(shaderPack, @"xbsx/..."));
             }
 
             //Casino backarea shaders for mpHeist3

@@ -57,7 +57,7 @@ namespace RSG.Configuration
         bool Enabled { get; }
     }
 
-    public class ProjectConfig : IConfig
+    internal class ProjectConfig : IConfig
     {
         public IProjectCore Project { get; private set; }
 

@@ -102,7 +102,6 @@ namespace Perforce.P4
             DepotPath = depotPath;
             ClientPath = clientPath;
             LocalPath = localPath;
-            Version = version;
         }
 
         public FileSpec(PathSpec path, VersionSpec version) : this(path as DepotPath, path as ClientPath, path as LocalPath, version)
@@ -112,7 +111,6 @@ namespace Perforce.P4
         public DepotPath DepotPath { get; }
         public ClientPath ClientPath { get; }
         public LocalPath LocalPath { get; }
-        public VersionSpec Version { get; }
 
         internal string Depot => DepotPath?.Path ?? Client.ToDepot((ClientPath ?? (PathSpec)LocalPath).Path);
 
@@ -213,7 +211,7 @@ namespace Perforce.P4
         /// The given files that the depot holds, by their depot paths.
         /// </summary>
         public IList<FileSpec> GetDepotFiles(IList<FileSpec> specs, Options options) =>
-            specs.Where(s => System.IO.File.Exists(DepotFile(s.Depot))).Select(s => new FileSpec(new DepotPath(s.Depot), s.Version)).ToList();
+            specs.Where(s => System.IO.File.Exists(DepotFile(s.Depot))).Select(s => new FileSpec(new DepotPath(s.Depot), VersionSpec.Head)).ToList();
 
         public IList<File> GetFiles(Options options, params FileSpec[] specs) =>
             specs.SelectMany(s => Expand(s.Depot)).Select(d => new File(d)).ToList();

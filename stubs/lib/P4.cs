@@ -41,7 +41,7 @@ namespace RSG.Interop.Perforce
 
         public bool Connect()
         {
-            if (string.IsNullOrEmpty(config.Port) || !Directory.Exists(config.Port))
+            if (!Directory.Exists(config.Port))
             {
                 LogFactory.ApplicationLog.Error("Perforce: no depot at P4PORT " + config.Port);
                 return false;

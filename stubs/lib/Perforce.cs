@@ -11,11 +11,11 @@ using System.Linq;
 namespace Perforce.P4
 {
     public enum ChangeListStatus { Pending, Submitted }
-    public enum ChangesCmdFlags { None, LongDescription }
+    public enum ChangesCmdFlags { LongDescription }
     public enum EditFilesCmdFlags { None }
     public enum AddFilesCmdFlags { None }
-    public enum RevertFilesCmdFlags { None, UnchangedOnly }
-    public enum IntegrateFilesCmdFlags { None, Force }
+    public enum RevertFilesCmdFlags { UnchangedOnly }
+    public enum IntegrateFilesCmdFlags { Force }
 
     public class Options
     {
@@ -152,7 +152,7 @@ namespace Perforce.P4
                 System.IO.File.Copy(Client.ToLocal(depotPath), Repository.DepotFile(depotPath), true);
             }
 
-            current.Status = Status = ChangeListStatus.Submitted;
+            current.Status = ChangeListStatus.Submitted;
             current.Save();
         }
 

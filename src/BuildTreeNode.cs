@@ -41,7 +41,7 @@ namespace DLCCompilerCLI
 
             foreach (BuildTreeNode<T> child in children)
             {
-                await child.Build(state);
+                if (!await child.Build(state)) return false;
             }
             result = await PostChildCleanupStep(state);
             return result;

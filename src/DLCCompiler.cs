@@ -213,7 +213,7 @@ namespace DLCCompilerCLI
         /// <summary>
         /// Builds every pack × branch × platform combination that has data on disk. At most 90% of
         /// the logical processors run at once. Output files are then added to a changelist. Returns
-        /// false if the config is invalid, Perforce cannot connect, or any build fails.
+        /// false if the config is invalid, Perforce cannot connect, any build fails or the submit fails.
         /// </summary>
         public async Task<bool> Compile(bool autosubmit = false)
         {
@@ -462,11 +462,18 @@ namespace DLCCompilerCLI
                         Console.WriteLine("Submitting in progress, Time: " + DateTime.Now.ToShortTimeString());
                     }
                 }
+
+                if (submitTask.IsFaulted)
+                {
+                    Log.Error("Submit of CL" + cl.Id + " failed: " + submitTask.Exception.InnerException.Message);
+                    return false;
+                }
             }
             
             timer.Stop();
-            // Every task has completed at this point, so reading Result does not block.
-            int successes = BuildTasks.Count(t => t.Result);
+            // Every task has completed at this point, so reading Result does not block. A build
+            // that threw counts as a failure.
+            int successes = BuildTasks.Count(t => t.Status == TaskStatus.RanToCompletion && t.Result);
             if (successes < BuildTasks.Count)
             {
                 Log.Error(string.Format(@"Build completed with errors - Success: {0} | Failures: {1} - Took  {2:0.00}s", successes, BuildTasks.Count - successes, timer.Elapsed.TotalSeconds));

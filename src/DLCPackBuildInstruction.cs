@@ -324,11 +324,14 @@ namespace DLCCompilerCLI
             StreamReader buildStream = null, errorStream = null;
             // The log folder and files appear only some time after start-up, so each pass retries
             // whatever is not open yet. Output is read from the log files with FileShare.ReadWrite
-            // because the tool keeps writing to them.
-            while (!p.HasExited)
+            // because the tool keeps writing to them. The pass that first sees the tool exited is
+            // the last, so it reads the lines written just before the exit.
+            bool hasExited = false;
+            while (!hasExited)
             {
+                hasExited = p.HasExited;
                 // try get log directory as soon as it is available.
-                if (LogDir == null)
+                if (LogDir == null && Directory.Exists("X:/gta5/Logs/" + Path.GetFileNameWithoutExtension(rageBuilderPath) + "/"))
                 {
                     foreach (var dir in Directory.GetDirectories("X:/gta5/Logs/" + Path.GetFileNameWithoutExtension(rageBuilderPath) + "/"))
                     {
@@ -369,7 +372,7 @@ namespace DLCCompilerCLI
                     this.processOutputReceived(line, true);
                 }
                 // minimise ragebuilder window
-                if (!isMinimised && p.MainWindowHandle != IntPtr.Zero)
+                if (!hasExited && !isMinimised && p.MainWindowHandle != IntPtr.Zero)
                 {
                     ShowWindow(p.MainWindowHandle, SW_MINIMIZE);
                     isMinimised = true;
@@ -389,8 +392,10 @@ namespace DLCCompilerCLI
                 errorLog.Close();
             }
 
-            // Log lines written between the last poll and the exit are not read.
-            return p.ExitCode == 0;
+            using (p)
+            {
+                return p.ExitCode == 0;
+            }
         }
 
         private bool ValidateData(string dataPath, List<String> buildPaths, string platformDir)

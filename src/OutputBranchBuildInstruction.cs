@@ -20,7 +20,8 @@ namespace DLCCompilerCLI
         /// <summary>
         /// Sends every file in the temp folder to each output branch. The last branch gets a move,
         /// so the temp copy is gone after that, and every earlier branch gets a copy. Each output
-        /// path is queued for the depot even if writing it failed.
+        /// path is queued for the depot once it is written; the first file that can't be written
+        /// fails the step.
         /// </summary>
         protected override async Task<bool> PreChildBuildStep(DLCBuildTreeState state)
         {
@@ -45,7 +46,7 @@ namespace DLCCompilerCLI
                         try
                         {
                             // Any existing file is deleted first because File.Copy here does not
-                            // overwrite. A failed delete returns false, which is then ignored.
+                            // overwrite. A failed delete returns false.
                             if (File.Exists(fileOutputPath))
                             {
                                 if (File.GetAttributes(fileOutputPath).HasFlag(FileAttributes.ReadOnly))
@@ -76,6 +77,7 @@ namespace DLCCompilerCLI
                         }
                         return true;
                     });
+                    if (!result) return false;
                     state.p4PathQueue.Enqueue(fileOutputPath);
                 }
             }

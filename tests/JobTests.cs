@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -55,7 +56,8 @@ namespace DLCCompilerCLI.Tests
             {
                 scratch.Pack("mpA");
                 scratch.Pack("mpB");
-                var (code, output) = scratch.Run("-tupacks mpA -buildpacks mpB -branches dev_gen9_sga=dev_gen9_sga_live");
+                const string args = "-tupacks mpA -buildpacks mpB -branches dev_gen9_sga=dev_gen9_sga_live";
+                var (code, output) = scratch.Run(args);
                 Assert.Equal(0, code);
                 Assert.Contains("levels/a.rpf is missing from pack mpA", output);
 
@@ -73,6 +75,20 @@ namespace DLCCompilerCLI.Tests
                     }
                 }
                 Assert.Equal(added.OrderBy(a => a, StringComparer.Ordinal), scratch.Opened(1));
+
+                // An archive that can't be replaced fails the run (chattr: the tests run as root).
+                string locked = scratch.At("X:/gta5/titleupdate/dev_gen9_sga_live/ps5/dlcPacks/mpA/dlc.rpf");
+                Process.Start("chattr", $"+i \"{locked}\"").WaitForExit();
+                try
+                {
+                    (code, output) = scratch.Run(args);
+                    Assert.Equal(1, code);
+                    Assert.Contains("[Error] [mpA] - Don't have permission to access " + locked, output);
+                }
+                finally
+                {
+                    Process.Start("chattr", $"-i \"{locked}\"").WaitForExit();
+                }
             }
         }
 
@@ -94,6 +110,11 @@ namespace DLCCompilerCLI.Tests
                 Assert.DoesNotContain("ityp", output);
                 Assert.Equal(new[] { "File: edit //gta5/build/dev_gen9_sga/ps5/dlcPacks/mpA/dlc.rpf" }, scratch.Opened(2));
                 Assert.Equal("changed", Archive(scratch.At("depot/gta5/build/dev_gen9_sga/ps5/dlcPacks/mpA/dlc.rpf"))["common/data/c.meta"]);
+
+                // With nothing changed, the server refuses the empty changelist and the run fails.
+                (code, output) = scratch.Run(args);
+                Assert.Equal(1, code);
+                Assert.Contains("[Error] Submit of CL3 failed", output);
             }
         }
 

@@ -140,11 +140,17 @@ namespace Perforce.P4
         internal List<string> Files { get; set; } = new List<string>();
 
         /// <summary>
-        /// Writes each opened file from the workspace into the depot.
+        /// Writes each opened file from the workspace into the depot. A changelist with no open
+        /// files is refused, as the server does.
         /// </summary>
         public void Submit(SubmitCmdOptions options)
         {
             Changelist current = Repository.LoadChangelist(Id);
+            if (current.Files.Count == 0)
+            {
+                throw new InvalidOperationException("Change " + Id + " has no files to submit.");
+            }
+
             foreach (string file in current.Files)
             {
                 string depotPath = file.Split(' ')[1];

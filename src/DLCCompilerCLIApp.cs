@@ -80,8 +80,8 @@ namespace DLCCompilerCLI
             Log.Message("Process finished - press any key when ready...");
             if (!CommandOptions.ContainsOption(OPT_NOPAUSE)) 
             {
-                Task order66 = Pause();
-                while (!order66.IsCompleted)
+                Task pauseTask = Pause();
+                while (!pauseTask.IsCompleted)
                 {
                     Task.Yield();
                 }
@@ -166,15 +166,15 @@ namespace DLCCompilerCLI
                 result.TargetAllPlatforms = false;
                 foreach (string platform in platforms)
                 {
-                    Platform pformat = PlatformUtils.PlatformFromString(platform);
+                    Platform parsedPlatform = PlatformUtils.PlatformFromString(platform);
                     // PlatformFromString's default value is treated as "not recognised". One bad
                     // entry fails the whole parse.
-                    if (pformat == default(Platform))
+                    if (parsedPlatform == default(Platform))
                     {
                         Log.Error("Unrecognised platform provided " + platform + " to -platforms");
                         return false;
                     }
-                    result.AddTargetPlatform(pformat);
+                    result.AddTargetPlatform(parsedPlatform);
                 } 
             }
 

@@ -274,10 +274,10 @@ namespace DLCCompilerCLI
                     Int64 chunkSize = 0;
                     rbsScriptStream.WriteLine("start_pack()");
 
-                    // packCount marks the first file of this chunk. currentIndex carries on from
+                    // chunkStart marks the first file of this chunk. currentIndex carries on from
                     // the previous chunk, so every file is written exactly once, in list order:
                     // root files first, then common, then platform files.
-                    for (var packCount = currentIndex; currentIndex < buildPaths.Count; ++currentIndex)
+                    for (var chunkStart = currentIndex; currentIndex < buildPaths.Count; ++currentIndex)
                     {
                         var file = buildPaths[currentIndex];
                         chunkSize += new FileInfo(file).Length;
@@ -286,7 +286,7 @@ namespace DLCCompilerCLI
                         // unless it is the first file of this chunk. This stops an endless loop on
                         // a single file larger than the threshold, and such a chunk holds just
                         // that file and goes over the limit.
-                        if (chunkSize > divThreshold && currentIndex > packCount)
+                        if (chunkSize > divThreshold && currentIndex > chunkStart)
                         {
                             break;
                         }

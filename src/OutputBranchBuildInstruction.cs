@@ -9,13 +9,13 @@ namespace DLCCompilerCLI
     public class OutputBranchBuildInstruction : DLCBuildTreeNode
     {
         protected override IEnumerable<BuildTreeNode<DLCBuildTreeState>> children { get; } = new DLCBuildTreeNode[0];
-        public IReadOnlyList<IBranch> OutputPaths { get; private set; }
+        public IReadOnlyList<IBranch> OutputBranches { get; private set; }
         public OutputLocation BranchLocation { get; private set; }
 
-        public OutputBranchBuildInstruction(OutputLocation outputLocation, params IBranch[] outputPaths)
+        public OutputBranchBuildInstruction(OutputLocation outputLocation, params IBranch[] outputBranches)
         {
             BranchLocation = outputLocation;
-            OutputPaths = outputPaths;
+            OutputBranches = outputBranches;
         }
         /// <summary>
         /// Sends every file in the temp folder to each output branch. The last branch gets a move,
@@ -30,12 +30,12 @@ namespace DLCCompilerCLI
             foreach (string file in fileList)
             {
       
-                for (int i = 0; i < OutputPaths.Count; i++)
+                for (int i = 0; i < OutputBranches.Count; i++)
                 {
-                    var outputpath = OutputPaths[i];
+                    var outputBranch = OutputBranches[i];
                     // The output folder is root/(titleupdate or
                     // build)/branch/platform/dlcPacks/pack.
-                    string outputDir = Path.Combine(outputpath.Project.RootDirectory, BranchLocation==OutputLocation.Titleupdate?"titleupdate":"build", outputpath.Name, state.PlatformOutputDir, "dlcPacks", state.PackName);
+                    string outputDir = Path.Combine(outputBranch.Project.RootDirectory, BranchLocation==OutputLocation.Titleupdate?"titleupdate":"build", outputBranch.Name, state.PlatformOutputDir, "dlcPacks", state.PackName);
                     System.IO.Directory.CreateDirectory(outputDir);
                     string fileOutputPath = Path.Combine(outputDir, Path.GetFileName(file));
 
@@ -67,7 +67,7 @@ namespace DLCCompilerCLI
                             return false;
                         }
 
-                        if (i == OutputPaths.Count - 1)
+                        if (i == OutputBranches.Count - 1)
                         {
                             File.Move(file, fileOutputPath);
                         }

@@ -111,7 +111,7 @@ namespace DLCCompilerCLI
                 foreach (DLCCompilationBranchConfig pack in config.Packs)
                 {
                     // Case-insensitive, matching the pack filter in Compile.
-                    if (!(dlcs.Any((dlc) => dlc.PackName.Equals(pack.PackName, StringComparison.OrdinalIgnoreCase))))
+                    if (!dlcs.Any((dlc) => dlc.PackName.Equals(pack.PackName, StringComparison.OrdinalIgnoreCase)))
                     {
                         Log.Error(string.Format("Target Pack \"{0}\" does not exist locally", pack.PackName));
                         valid = false;
@@ -132,7 +132,7 @@ namespace DLCCompilerCLI
                 string[] branches = opBranch.Split('=');
                 foreach (string targetBranch in branches)
                 {
-                    if (!(this.projectConfig.Branches.ContainsKey(targetBranch)))
+                    if (!this.projectConfig.Branches.ContainsKey(targetBranch))
                     {
                         Log.Error("Target Branch \"" + targetBranch + "\" is not valid");
                         valid = false;
@@ -308,7 +308,6 @@ namespace DLCCompilerCLI
             int processCount = Math.Max(1, (int)(Environment.ProcessorCount * 0.9f));
             Stopwatch timer = new Stopwatch();
             timer.Start();
-            long updates = 0;
 
             LinkedList<Task<bool>> activeTasks = new LinkedList<Task<bool>>();
 
@@ -410,9 +409,7 @@ namespace DLCCompilerCLI
                     }
 
 
-                    Log.Message(string.Format(@"Building {0} packs - {1} remaining ({2:0.00}%) - Estimated Time Left: {3:0.00}s", total, remaining, (100f * completion), estimate));
-
-                    updates = (timer.ElapsedMilliseconds) / 3000;
+                    Log.Message(string.Format(@"Building {0} packs - {1} remaining ({2:0.00}%) - Estimated Time Left: {3:0.00}s", total, remaining, 100f * completion, estimate));
                 }
 
                 await Task.Yield();

@@ -97,7 +97,7 @@ namespace DLCCompilerCLI
 
                 foreach (var path in buildPaths)
                 {
-                    runningTotal += new System.IO.FileInfo(path).Length;
+                    runningTotal += new FileInfo(path).Length;
 
                 }
                 if (runningTotal > highestSize)
@@ -116,11 +116,11 @@ namespace DLCCompilerCLI
             if (currentPlatformSize != highestSize)
             {
                 // if this isn't the largest platform, split rpfs to 4gb over the total number of build platforms.
-                var divisionThreshold = (decimal)highestSize / new decimal(4000000000);
+                var divisionThreshold = (decimal)highestSize / 4000000000m;
                 var divisionCount = (int)Math.Ceiling(divisionThreshold);
 
                 // Also add 250000000 on for fudge factor.
-                return (currentPlatformSize / ((long)divisionCount)) + 250000000;
+                return (currentPlatformSize / divisionCount) + 250000000;
             }
             // Reached when the target is the largest platform, or when it was not in
             // branch.Targets and both sizes stay at 0.
@@ -140,7 +140,7 @@ namespace DLCCompilerCLI
 
             foreach (var path in buildPaths)
             {
-                runningTotal += new System.IO.FileInfo(path).Length;
+                runningTotal += new FileInfo(path).Length;
             }
 
             // Also add 250000000 on for fudge factor.
@@ -298,7 +298,7 @@ namespace DLCCompilerCLI
                     }
 
                     rbsScriptStream.WriteLine($"save_pack(\"{rpfChunk.Replace("\\", "/")}\")");
-                    rbsScriptStream.WriteLine($"close_pack()");
+                    rbsScriptStream.WriteLine("close_pack()");
                     ++currentChunk;
                 }
                 // Close here only flushes early. The using block would dispose the stream anyway,
@@ -421,7 +421,7 @@ namespace DLCCompilerCLI
             var data = contentDoc.DocumentElement.SelectNodes("//CDataFileMgr__ContentsOfDataFileXml/dataFiles/Item");
             foreach (XmlNode node in data)
             {
-                var fileName = node.SelectSingleNode($"filename").InnerText;
+                var fileName = node.SelectSingleNode("filename").InnerText;
                 // The first path segment, up to the first '/', is dropped because files are
                 // checked relative to dataPath. A filename with no '/' throws an
                 // IndexOutOfRangeException.
@@ -470,7 +470,7 @@ namespace DLCCompilerCLI
                 }
                 else if (data.StartsWith("Saving logs into"))
                 {
-                    Log.Message($"[{pack.PackName} - {PlatformUtils.PlatformToRagebuilderPlatform(targetPlatform)}] - {"Ragebuilder "}" + data);
+                    Log.Message($"[{pack.PackName} - {PlatformUtils.PlatformToRagebuilderPlatform(targetPlatform)}] - Ragebuilder " + data);
                 }
                 else if (verbose)
                 {
@@ -481,7 +481,7 @@ namespace DLCCompilerCLI
 
         protected override Task<bool> PostChildCleanupStep(DLCBuildTreeState state)
         {
-            return Task.FromResult<bool>(true);
+            return Task.FromResult(true);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace DLCCompilerCLI
                     // The output folder is root/(titleupdate or
                     // build)/branch/platform/dlcPacks/pack.
                     string outputDir = Path.Combine(outputBranch.Project.RootDirectory, BranchLocation==OutputLocation.Titleupdate?"titleupdate":"build", outputBranch.Name, state.PlatformOutputDir, "dlcPacks", state.PackName);
-                    System.IO.Directory.CreateDirectory(outputDir);
+                    Directory.CreateDirectory(outputDir);
                     string fileOutputPath = Path.Combine(outputDir, Path.GetFileName(file));
 
                     // The loop index is captured inside the lambda, but each task is awaited
